@@ -28,8 +28,9 @@ namespace Tools.CQ.LI.Controls
 
         public LogRecordViewer()
         {
-            InitializeComponent();
+            // Created before InitializeComponent, so the grid's ItemsSource binding finds it.
             ViewModel = new LogRecordViewerViewModel();
+            InitializeComponent();
             // Background priority lets the ticks yield to input and rendering.
             _refreshTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(200), DispatcherPriority.Background, OnTimerTick, this.Dispatcher);
             this.Unloaded += OnUnloaded;
