@@ -330,8 +330,10 @@ namespace Tools.CQ.LI.ViewModels
 
             foreach (var kv in _pendingRepeats)
             {
-                // Pending repeats are removed here without updating any view model.
-                _pendingRepeats.TryRemove(kv.Key, out _);
+                // Each drained repeat refreshes its view model; an entry already trimmed away is
+                // skipped.
+                if (_pendingRepeats.TryRemove(kv.Key, out _) && _entryIndex.TryGetValue(kv.Key, out var repeated))
+                    repeated.RefreshRepeat();
             }
 
             // Inside FlushPendingBulk the new entries only appear once EndBulkUpdate sends Reset.
