@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Text;
+using Newtonsoft.Json;
 
 namespace SdkLibrary.Maths.Statistics.BinStatistics
 {
@@ -66,6 +69,7 @@ namespace SdkLibrary.Maths.Statistics.BinStatistics
                 // throwing; e.g. 9 passed of 10 gives 90.
                 existingStat.Yieid = (float)existingStat.TotalPassed / existingStat.TotalTested * 100;
             }
+            SaveToJson(_filePath);
         }
 
         /// <summary>
@@ -74,6 +78,23 @@ namespace SdkLibrary.Maths.Statistics.BinStatistics
         /// <param name="siteName">测试站点名称</param>
         public void CollectSoftwareBin(Site siteName)
         {
+            CollectBin(SoftwareBinInformation, siteName);
+        }
+
+        /// <summary>
+        /// 收集硬件Bin数据，用于统计分析
+        /// </summary>
+        /// <param name="siteName">测试站点名称</param>
+        public void CollectHardwareBin(Site siteName)
+        {
+            CollectBin(HardwareBinInformation, siteName);
+        }
+
+        /// <summary>
+        /// 把一笔测试结果计入软件或硬件Bin表，并更新该表的占比
+        /// </summary>
+        private void CollectBin(List<BinInformation> binInformation, Site siteName)
+        {
             string softwareBinNo = "Bin[1]";
             string binType = "P PASS";
 
@@ -81,32 +102,46 @@ namespace SdkLibrary.Maths.Statistics.BinStatistics
 
             int count = 1;
 
-            // A software bin is identified by site, bin number and type together, so the same bin
+            // A bin is identified by site, bin number and type together, so the same bin
             // number on two sites is counted separately.
-            var existingBin = SoftwareBinInformation.FirstOrDefault(b => b.SiteName == siteName && b.SoftwareBinNo == softwareBinNo && b.BinType == binType);
+            var existingBin = binInformation.FirstOrDefault(b => b.SiteName == siteName && b.SoftwareBinNo == softwareBinNo && b.BinType == binType);
             if (existingBin != null)
             {
                 existingBin.BinCount += count;
-                UpdateBinningPercentage();
+                UpdateBinningPercentage(binInformation);
             }
             else
             {
 
-                SoftwareBinInformation.Add(new BinInformation { SiteName = siteName, SoftwareBinNo = softwareBinNo, BinType = binType, BinDescription = softwareBinName, BinCount = count, BinningPercentage = 0 });
-                UpdateBinningPercentage();
+                binInformation.Add(new BinInformation { SiteName = siteName, SoftwareBinNo = softwareBinNo, BinType = binType, BinDescription = softwareBinName, BinCount = count, BinningPercentage = 0 });
+                UpdateBinningPercentage(binInformation);
             }
+            SaveToJson(_filePath);
         }
 
-        public void CollectHardwareBin(Site siteName)
-        {
-        }
-
+        /// <summary>
+        /// 从JSON文件加载统计数据，文件不存在时保持不变
+        /// </summary>
         public void LoadFromJson(string filePath)
         {
+            if (!File.Exists(filePath))
+                return;
+
+            var data = JsonConvert.DeserializeAnonymousType(File.ReadAllText(filePath),
+                new { DeviceStatistics, SoftwareBinInformation, HardwareBinInformation });
+            DeviceStatistics = data.DeviceStatistics;
+            SoftwareBinInformation = data.SoftwareBinInformation;
+            HardwareBinInformation = data.HardwareBinInformation;
         }
 
+        /// <summary>
+        /// 将统计数据保存到JSON文件
+        /// </summary>
         private void SaveToJson(string filePath)
         {
+            string json = JsonConvert.SerializeObject(new { DeviceStatistics, SoftwareBinInformation, HardwareBinInformation },
+                Formatting.Indented);
+            File.WriteAllText(filePath, json);
         }
 
         /// <summary>
@@ -119,23 +154,38 @@ namespace SdkLibrary.Maths.Statistics.BinStatistics
             DeviceStatistics.Clear();
             SoftwareBinInformation.Clear();
             HardwareBinInformation.Clear();
+            SaveToJson(_filePath);
         }
 
         /// <summary>
         /// 更新分仓百分比
         /// </summary>
-        private void UpdateBinningPercentage()
+        private void UpdateBinningPercentage(List<BinInformation> binInformation)
         {
             // Shares are taken across all sites together, not per site.
-            var total = SoftwareBinInformation.Sum(b => b.BinCount);
-            foreach (var bin in SoftwareBinInformation)
+            var total = binInformation.Sum(b => b.BinCount);
+            foreach (var bin in binInformation)
             {
                 bin.BinningPercentage = total > 0 ? (float)bin.BinCount / total * 100 : 0;
             }
         }
 
-        private void OutCsvFile(string filePath)
+        /// <summary>
+        /// 输出Yield表和软件、硬件Bin表到CSV文件，每个表格带表头
+        /// </summary>
+        public void OutCsvFile(string filePath)
         {
+            var lines = new List<string> { "SiteName,TotalTested,TotalPassed,TotalFailed,Yieid" };
+            lines.AddRange(DeviceStatistics.Select(d =>
+                FormattableString.Invariant($"{d.SiteName},{d.TotalTested},{d.TotalPassed},{d.TotalFailed},{d.Yieid}")));
+            foreach (var binInformation in new[] { SoftwareBinInformation, HardwareBinInformation })
+            {
+                lines.Add(string.Empty);
+                lines.Add("SiteName,SoftwareBinNo,BinType,BinDescription,BinCount,BinningPercentage");
+                lines.AddRange(binInformation.Select(b =>
+                    FormattableString.Invariant($"{b.SiteName},{b.SoftwareBinNo},{b.BinType},{b.BinDescription},{b.BinCount},{b.BinningPercentage}")));
+            }
+            File.WriteAllLines(filePath, lines, Encoding.UTF8);
         }
     }
 }
