@@ -49,7 +49,7 @@ namespace Tests
                 Assert.Equal("stopped", Assert.Single(viewModel.ActiveEntries).Message);
             }
         }
-    
+
         [Fact]
         public void LogTree_FeedsTheViewInBatchesAndRefreshesRepeats()
         {
