@@ -62,7 +62,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SavedData_IsRestoredByLoadFromJsonAndClearDataSavesTheEmptyTables()
+        public void SavedData_IsRestoredByLoadFromJsonAndClearDataSavesZeroedTables()
         {
             var service = NewService();
             service.CollectTested(Site.Site1, 4, 3);
@@ -79,7 +79,12 @@ namespace Tests
             restored.ClearData();
             var cleared = NewService();
             cleared.LoadFromJson(SavedFile);
-            Assert.Equal(new[] { "SiteName,TotalTested,TotalPassed,TotalFailed,Yieid", "", BinHeader, "", BinHeader }, Csv(cleared));
+            Assert.Equal(new[] { "SiteName,TotalTested,TotalPassed,TotalFailed,Yieid" }
+                .Concat(Enumerable.Range(1, 8).Select(i => $"Site{i},0,0,0,0")).Concat(new[] { "", BinHeader, "", BinHeader }), Csv(cleared));
+
+            // The sites stay after a clear, so later results are still counted.
+            restored.CollectTested(Site.Site1);
+            Assert.Equal("Site1,1,1,0,100", Table(restored, 0)[1]);
         }
 
         [Fact]

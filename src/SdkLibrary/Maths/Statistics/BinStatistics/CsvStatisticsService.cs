@@ -149,9 +149,14 @@ namespace SdkLibrary.Maths.Statistics.BinStatistics
         /// </summary>
         public void ClearData()
         {
-            // This empties the site list itself rather than zeroing it, so afterwards
-            // CollectTested finds no site until Initialize runs again.
-            DeviceStatistics.Clear();
+            // The sites are zeroed rather than removed, so CollectTested goes on counting them.
+            foreach (var stat in DeviceStatistics)
+            {
+                stat.TotalTested = 0;
+                stat.TotalPassed = 0;
+                stat.TotalFailed = 0;
+                stat.Yieid = 0;
+            }
             SoftwareBinInformation.Clear();
             HardwareBinInformation.Clear();
             SaveToJson(_filePath);
