@@ -98,7 +98,7 @@ namespace Tests
             }
             var stopped = NewService(Configure);
             var disabled = NewService(bin => { Configure(bin); bin.IsAlarmTriggered = false; });
-            var belowWork = NewService(bin => { Configure(bin); bin.WorkThreshold = 10; });
+            var belowWork = NewService(bin => { Configure(bin); bin.WorkThreshold = 1; });
             var alarms = 0;
             foreach (var service in new[] { stopped, disabled, belowWork })
             {
@@ -113,6 +113,10 @@ namespace Tests
                 Assert.False(Bin(service, 1).DisplayAlarm);
             }
             Assert.Equal(0, alarms);
+
+            // The work gate opens once more parts than WorkThreshold have been collected.
+            belowWork.CollectBin(1);
+            Assert.Equal(1, alarms);
         }
 
         [Fact]

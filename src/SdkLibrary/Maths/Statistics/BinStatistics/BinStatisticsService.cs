@@ -216,8 +216,8 @@ namespace SdkLibrary.Maths.Statistics.BinStatistics
                 bool shouldTriggerAlarm = bin.AlarmModel switch
                 {
                     BinAlarmModel.CountExceeded => bin.Count >= bin.TotalCountThreshold,
-                    BinAlarmModel.PercentageGreaterExceeded => bin.Percentage >= bin.PercentageThreshold && bin.TotalCountThreshold > bin.WorkThreshold,
-                    BinAlarmModel.PercentageLessExceeded => bin.Percentage <= bin.PercentageThreshold && bin.TotalCountThreshold > bin.WorkThreshold,
+                    BinAlarmModel.PercentageGreaterExceeded => bin.Percentage >= bin.PercentageThreshold && BinCount > bin.WorkThreshold,
+                    BinAlarmModel.PercentageLessExceeded => bin.Percentage <= bin.PercentageThreshold && BinCount > bin.WorkThreshold,
                     BinAlarmModel.ConsecutiveExceeded => bin.ContinuousCount >= bin.ContinuousThreshold,
                     _ => false
                 };
