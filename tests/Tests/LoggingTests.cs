@@ -27,6 +27,22 @@ namespace Tests
         public void Dispose() => throw new InvalidOperationException("dispose broken");
     }
 
+    /// <summary>Counts the writes that start while another is still running.</summary>
+    internal class OverlapOutput : ILogOutput
+    {
+        private int _writing;
+        public int Writes, Overlaps;
+        public void Write(LogRecord record)
+        {
+            if (Interlocked.Increment(ref _writing) > 1) Interlocked.Increment(ref Overlaps);
+            Thread.Sleep(5);
+            Interlocked.Decrement(ref _writing);
+            Interlocked.Increment(ref Writes);
+        }
+        public void Flush() { }
+        public void Dispose() { }
+    }
+
     public class LoggingTests
     {
         private const int NoTimer = 600_000;
@@ -71,6 +87,22 @@ namespace Tests
                 logger.Flush();
                 Assert.Equal(new[] { 1, 0, 0 }, sink.Records.Select(r => r.Repeat));
             }
+        }
+
+        [Fact]
+        public void Pipeline_FlushesFromSeveralThreadsWriteOneAtATime()
+        {
+            var sink = new OverlapOutput();
+            using (var logger = new LogPipeline().SetFlushCount(1).SetFlushInterval(NoTimer).WriteTo.Custom(sink).Build())
+            {
+                var threads = Enumerable.Range(0, 4).Select(t => new Thread(() =>
+                {
+                    for (int i = 0; i < 10; i++) logger.Log("T" + t, "m" + i);
+                })).ToList();
+                threads.ForEach(t => t.Start());
+                threads.ForEach(t => t.Join());
+            }
+            Assert.Equal((40, 0), (sink.Writes, sink.Overlaps));
         }
 
         [Fact]

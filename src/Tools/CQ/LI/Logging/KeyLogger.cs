@@ -19,6 +19,7 @@ namespace Tools.CQ.LI.Logging
         private readonly ConcurrentQueue<LogRecord> _buffer = new ConcurrentQueue<LogRecord>();
         private readonly Dictionary<string, LogRecord> _pending = new Dictionary<string, LogRecord>();
         private readonly object _pendingLock = new object();
+        private readonly object _flushLock = new object();
         private readonly Timer _timer;
         private int _bufferedCount;
         private bool _disposed;
@@ -68,32 +69,37 @@ namespace Tools.CQ.LI.Logging
         {
             if (_disposed) return;
 
-            var allRecords = new List<LogRecord>();
-            lock (_pendingLock)
+            // One flush at a time, from the timer or a logging thread, so batches reach the
+            // outputs whole and in order.
+            lock (_flushLock)
             {
-                while (_buffer.TryDequeue(out var record))
-                    allRecords.Add(record);
-                // The buffer is drained and _pending is cleared under the same lock, so Log cannot
-                // attach a repeat to a record that has already been taken for writing.
-                _pending.Clear();
-                Interlocked.Exchange(ref _bufferedCount, 0);
-            }
+                var allRecords = new List<LogRecord>();
+                lock (_pendingLock)
+                {
+                    while (_buffer.TryDequeue(out var record))
+                        allRecords.Add(record);
+                    // The buffer is drained and _pending is cleared under the same lock, so Log cannot
+                    // attach a repeat to a record that has already been taken for writing.
+                    _pending.Clear();
+                    Interlocked.Exchange(ref _bufferedCount, 0);
+                }
 
-            if (allRecords.Count == 0) return;
+                if (allRecords.Count == 0) return;
 
-            foreach (var record in allRecords)
-            {
-                try { _output.Write(record); }
+                foreach (var record in allRecords)
+                {
+                    try { _output.Write(record); }
+                    catch (Exception ex)
+                    {
+                        SelfLog.Write($"[KeyLogger] 写入输出失败 Key={record.Key}", ex);
+                    }
+                }
+
+                try { _output.Flush(); }
                 catch (Exception ex)
                 {
-                    SelfLog.Write($"[KeyLogger] 写入输出失败 Key={record.Key}", ex);
+                    SelfLog.Write("[KeyLogger] Flush 输出失败", ex);
                 }
-            }
-
-            try { _output.Flush(); }
-            catch (Exception ex)
-            {
-                SelfLog.Write("[KeyLogger] Flush 输出失败", ex);
             }
         }
 
