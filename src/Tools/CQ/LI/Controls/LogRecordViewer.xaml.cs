@@ -33,6 +33,7 @@ namespace Tools.CQ.LI.Controls
             InitializeComponent();
             // Background priority lets the ticks yield to input and rendering.
             _refreshTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(200), DispatcherPriority.Background, OnTimerTick, this.Dispatcher);
+            this.Loaded += OnLoaded;
             this.Unloaded += OnUnloaded;
         }
 
@@ -93,6 +94,18 @@ namespace Tools.CQ.LI.Controls
             if (_listScrollViewer == null) return true;
             return _listScrollViewer.ScrollableHeight <= 0 ||
                    (_listScrollViewer.ScrollableHeight - _listScrollViewer.VerticalOffset) <= AutoFollowThreshold;
+        }
+
+        /// <summary>
+        /// Loaded again after an unload (e.g. a tab switch): restarts the timer the unload stopped.
+        /// </summary>
+        private void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            if (LogCollection != null && !_timerStarted)
+            {
+                _refreshTimer.Start();
+                _timerStarted = true;
+            }
         }
 
         private void OnUnloaded(object sender, RoutedEventArgs e)
