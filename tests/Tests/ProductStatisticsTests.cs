@@ -72,7 +72,7 @@ namespace Tests
             using (var restored = new ProductStatistics())
             {
                 restored.LoadData();
-                Assert.Equal(3600000f * 2 / 3000, restored.RecentUph, 2);
+                Assert.Equal(3600000f * 2 / 5000, restored.RecentUph, 2);
                 Assert.Equal(3L, restored.TotalCount);
             }
         }

@@ -160,45 +160,49 @@ namespace Tools.CQ.LI.Maths
         /// </summary>
         public void SetData(int total, int goCount, long testing, long cycle)
         {
-            // Times are in milliseconds, which is why the hourly rates below divide 3600000 into
-            // them.
-            _cycleTime = cycle;
-            _testingTime = testing;
-            _goCount = goCount;
-            _totalCount = total;
-
-            if (total > 0)
+            // Under the same lock as the save snapshot, so a save never sees half an update.
+            lock (_sync)
             {
-                // Incremental running mean over total samples. For example, an average of 1000, a
-                // cycle of 1300 and total 4 give 1000 + 300/4 = 1075. This is correct only if
-                // total rises by one for each call.
-                _averagePeriod += (cycle - _averagePeriod) / total;
-                // Units per hour from the mean cycle, for example 3600000 / 1075 ≈ 3349.
-                _unitsPerHour = _averagePeriod > 0 ? (float)3600000 / _averagePeriod : 0;
+                // Times are in milliseconds, which is why the hourly rates below divide 3600000 into
+                // them.
+                _cycleTime = cycle;
+                _testingTime = testing;
+                _goCount = goCount;
+                _totalCount = total;
+
+                if (total > 0)
+                {
+                    // Incremental running mean over total samples. For example, an average of 1000, a
+                    // cycle of 1300 and total 4 give 1000 + 300/4 = 1075. This is correct only if
+                    // total rises by one for each call.
+                    _averagePeriod += (cycle - _averagePeriod) / total;
+                    // Units per hour from the mean cycle, for example 3600000 / 1075 ≈ 3349.
+                    _unitsPerHour = _averagePeriod > 0 ? (float)3600000 / _averagePeriod : 0;
+                }
+
+                // A zero or negative cycle gives 0 instead of dividing by zero.
+                _currentUph = cycle > 0 ? (float)3600000 / cycle : 0;
+                _movingTime = _cycleTime - _testingTime;
+
+                // Drop the oldest entry before adding, so the window never exceeds recentCount and the
+                // sum stays equal to the queue contents.
+                if (recentCycles.Count >= recentCount)
+                    _recentSum -= recentCycles.Dequeue();
+                recentCycles.Enqueue(cycle);
+                _recentSum += cycle;
+
+                // Cycles 1000, 1200 and 800 sum to 3000, so RecentUph = 3600000 × 3 / 3000 = 3600.
+                if (_recentSum > 0)
+                    _recentUph = (float)(3600000.0 * recentCycles.Count / _recentSum);
             }
-
-            // A zero or negative cycle gives 0 instead of dividing by zero.
-            _currentUph = cycle > 0 ? (float)3600000 / cycle : 0;
-            _movingTime = _cycleTime - _testingTime;
-
-            // Drop the oldest entry before adding, so the window never exceeds recentCount and the
-            // sum stays equal to the queue contents.
-            if (recentCycles.Count >= recentCount)
-                _recentSum -= recentCycles.Dequeue();
-            recentCycles.Enqueue(cycle);
-            _recentSum += cycle;
-
-            // Cycles 1000, 1200 and 800 sum to 3000, so RecentUph = 3600000 × 3 / 3000 = 3600.
-            if (_recentSum > 0)
-                _recentUph = (float)(3600000.0 * recentCycles.Count / _recentSum);
 
             RequestNotify();
             RequestSave();
         }
 
         /// <summary>
-        /// Only a real change raises a notification. The notification is batched by the notify
-        /// timer rather than raised immediately.
+        /// Only a real change raises a notification and marks the data for saving. The
+        /// notification is batched by the notify timer rather than raised immediately.
         /// </summary>
         private void SetField<T>(ref T field, T value, [System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
         {
@@ -206,6 +210,7 @@ namespace Tools.CQ.LI.Maths
                 return;
             field = value;
             RequestNotify();
+            RequestSave();
         }
 
         private void RequestNotify() => Interlocked.Exchange(ref _notifyPending, 1);
@@ -267,16 +272,18 @@ namespace Tools.CQ.LI.Maths
         {
             try
             {
+                // Cleared before the snapshot, so a change made during the write stays dirty and
+                // is saved by the timer.
+                Interlocked.Exchange(ref _dirty, 0);
                 PersistedState snapshot;
                 lock (_sync) { snapshot = CaptureState(); }
                 WriteAtomic(snapshot);
-                // Cleared only after a successful write. On failure the flag stays set for the
-                // timer to retry.
-                Interlocked.Exchange(ref _dirty, 0);
                 return true;
             }
             catch (Exception ex)
             {
+                // Re-mark dirty after a failure, so the timer retries the write.
+                Interlocked.Exchange(ref _dirty, 1);
                 Trace.WriteLine($"[{nameof(ProductStatistics)}] flush failed: {ex.Message}");
                 return false;
             }
@@ -377,9 +384,9 @@ namespace Tools.CQ.LI.Maths
                 {
                     foreach (var c in data.RecentCycles)
                     {
-                        // A file written with a larger window is cut down to the first recentCount
-                        // entries.
-                        if (recentCycles.Count >= recentCount) break;
+                        // A file written with a larger window is cut down to the last recentCount
+                        // entries, the newest cycles.
+                        if (recentCycles.Count >= recentCount) _recentSum -= recentCycles.Dequeue();
                         recentCycles.Enqueue(c);
                         _recentSum += c;
                     }
@@ -417,11 +424,13 @@ namespace Tools.CQ.LI.Maths
 
         public void Dispose()
         {
-            // Dispose is idempotent. Timers are stopped before the final Flush, so no tick can
-            // race with the last write.
+            // Dispose is idempotent. Timers are stopped and a timer write still running is waited
+            // for (its saving flag is taken and kept) before the final Flush, so no tick can race
+            // with the last write.
             if (Interlocked.Exchange(ref _disposed, 1) != 0) return;
             _flushTimer?.Dispose();
             _notifyTimer?.Dispose();
+            SpinWait.SpinUntil(() => Interlocked.CompareExchange(ref _saving, 1, 0) == 0);
             Flush();
         }
 
