@@ -197,10 +197,17 @@ namespace Tools.CQ.LI.ViewModels
                 _logCollection.EntryRepeated -= OnEntryRepeated;
             }
 
+            // Entries still queued belong to the list being rebuilt or to the old source.
+            while (_pendingEntries.TryDequeue(out _)) { }
+            _pendingRepeats.Clear();
             _logCollection = collection;
 
             if (_logCollection != null)
             {
+                // Subscribed before the copy, so no entry is missed; FlushPending skips the ones
+                // the copy already holds.
+                _logCollection.EntryAdded += OnEntryAdded;
+                _logCollection.EntryRepeated += OnEntryRepeated;
                 // The view cap follows the source collection's own limit.
                 _maxEntries = _logCollection.MaxEntries;
 
@@ -216,8 +223,6 @@ namespace Tools.CQ.LI.ViewModels
                     _availableKeys.Add("All");
                     _availableKeySet.Add("All");
 
-                    // Existing entries are copied before subscribing, so entries arriving during
-                    // the copy are not seen here.
                     foreach (var entry in _logCollection)
                     {
                         var vm = new LogEntryViewModel(entry);
@@ -250,9 +255,6 @@ namespace Tools.CQ.LI.ViewModels
                     : (_keyedEntries.TryGetValue(_selectedKey, out var bucket) ? bucket : new RangeObservableCollection<LogEntryViewModel>());
                     TotalCount = ActiveEntries.Count;
                 }
-
-                _logCollection.EntryAdded += OnEntryAdded;
-                _logCollection.EntryRepeated += OnEntryRepeated;
             }
         }
 
@@ -313,6 +315,7 @@ namespace Tools.CQ.LI.ViewModels
             // several ticks; the return value tells the timer to keep going.
             while (added < maxEntriesPerTick && _pendingEntries.TryDequeue(out var entry))
             {
+                if (_entryIndex.ContainsKey(entry.Id)) continue;
                 var vm = new LogEntryViewModel(entry);
                 _allEntries.Add(vm);
                 _entryIndex[entry.Id] = vm;
