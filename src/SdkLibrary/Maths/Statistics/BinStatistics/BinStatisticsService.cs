@@ -50,7 +50,7 @@ namespace SdkLibrary.Maths.Statistics.BinStatistics
 
         #region 字段
         // 锁对象，用于线程安全
-        private object _lockOjbect = new object();
+        private object _lockObject = new object();
         // 上次收集的区域号
         private int _lastBinNo = -1;
         // 文件路径
@@ -187,7 +187,7 @@ namespace SdkLibrary.Maths.Statistics.BinStatistics
         public void SaveToJson()
         {
             // 使用锁确保线程安全
-            lock (_lockOjbect)
+            lock (_lockObject)
             {
                 // 配置JSON序列化选项
                 JsonSerializerSettings settings = new JsonSerializerSettings
@@ -210,7 +210,7 @@ namespace SdkLibrary.Maths.Statistics.BinStatistics
         private void CheckAndTriggerAlarm(BinStatisticsModel bin)
         {
             // 使用锁确保线程安全
-            lock (_lockOjbect)
+            lock (_lockObject)
             {
                 // 根据报警类型检查是否需要触发报警
                 bool shouldTriggerAlarm = bin.AlarmModel switch
