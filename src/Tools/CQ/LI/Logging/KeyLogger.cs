@@ -39,7 +39,6 @@ namespace Tools.CQ.LI.Logging
             if (level < _minLevel) return;
 
             DateTime now = DateTime.Now;
-            bool needFlush = false;
 
             lock (_pendingLock)
             {
@@ -61,8 +60,7 @@ namespace Tools.CQ.LI.Logging
             }
 
             // Repeats return early and do not count toward the flush threshold.
-            if (Interlocked.Increment(ref _bufferedCount) >= _flushCount) { needFlush = true; }
-            if (needFlush) Flush();
+            if (Interlocked.Increment(ref _bufferedCount) >= _flushCount) Flush();
         }
 
         public void Flush()

@@ -63,11 +63,7 @@ namespace Tools.CQ.LI.Logging
         {
             // Always a composite. With no outputs registered, the logger still runs and drops its
             // records.
-            ILogOutput output = _outputs.Count > 0
-                ? new CompositeOutput(_outputs)
-                : new CompositeOutput(System.Array.Empty<ILogOutput>());
-
-            return new KeyLogger(output, _minLevel, _flushIntervalMs, _flushCount);
+            return new KeyLogger(new CompositeOutput(_outputs), _minLevel, _flushIntervalMs, _flushCount);
         }
     }
 }
