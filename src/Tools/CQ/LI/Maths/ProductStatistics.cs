@@ -177,7 +177,7 @@ namespace Tools.CQ.LI.Maths
                     // total rises by one for each call.
                     _averagePeriod += (cycle - _averagePeriod) / total;
                     // Units per hour from the mean cycle, for example 3600000 / 1075 ≈ 3349.
-                    _unitsPerHour = _averagePeriod > 0 ? (float)3600000 / _averagePeriod : 0;
+                    _unitsPerHour = _averagePeriod > 0 ? 3600000 / _averagePeriod : 0;
                 }
 
                 // A zero or negative cycle gives 0 instead of dividing by zero.
