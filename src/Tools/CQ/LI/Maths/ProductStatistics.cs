@@ -184,12 +184,7 @@ namespace Tools.CQ.LI.Maths
                 _currentUph = cycle > 0 ? (float)3600000 / cycle : 0;
                 _movingTime = _cycleTime - _testingTime;
 
-                // Drop the oldest entry before adding, so the window never exceeds recentCount and the
-                // sum stays equal to the queue contents.
-                if (recentCycles.Count >= recentCount)
-                    _recentSum -= recentCycles.Dequeue();
-                recentCycles.Enqueue(cycle);
-                _recentSum += cycle;
+                PushRecentCycle(cycle);
 
                 // Cycles 1000, 1200 and 800 sum to 3000, so RecentUph = 3600000 × 3 / 3000 = 3600.
                 if (_recentSum > 0)
@@ -211,6 +206,18 @@ namespace Tools.CQ.LI.Maths
             field = value;
             RequestNotify();
             RequestSave();
+        }
+
+        /// <summary>
+        /// Drops the oldest entry before adding, so the window never exceeds recentCount and the
+        /// sum stays equal to the queue contents. Called under _sync.
+        /// </summary>
+        private void PushRecentCycle(float cycle)
+        {
+            if (recentCycles.Count >= recentCount)
+                _recentSum -= recentCycles.Dequeue();
+            recentCycles.Enqueue(cycle);
+            _recentSum += cycle;
         }
 
         private void RequestNotify() => Interlocked.Exchange(ref _notifyPending, 1);
@@ -386,9 +393,7 @@ namespace Tools.CQ.LI.Maths
                     {
                         // A file written with a larger window is cut down to the last recentCount
                         // entries, the newest cycles.
-                        if (recentCycles.Count >= recentCount) _recentSum -= recentCycles.Dequeue();
-                        recentCycles.Enqueue(c);
-                        _recentSum += c;
+                        PushRecentCycle(c);
                     }
                 }
                 // RecentUph is recomputed from the restored window, overriding the stored value.
